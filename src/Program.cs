@@ -590,7 +590,7 @@ namespace VelsaVan.Shell
             {
                 IntPtr h = Native.CreateFileW(path, acc, Native.FILE_SHARE_READ | Native.FILE_SHARE_WRITE | Native.FILE_SHARE_DELETE,
                     IntPtr.Zero, Native.OPEN_EXISTING, flags, IntPtr.Zero);
-                if (h == Native.INVALID) { last = Marshal.GetHRForLastWin32Error(); continue; }
+                if (h == Native.INVALID) { last = unchecked((int)0x80070000) | Marshal.GetLastWin32Error(); continue; }
                 try { last = fn(h); } finally { Native.CloseHandle(h); }
                 if (last == 0) return 0;
                 if (last != unchecked((int)0x80070005)) return last;
