@@ -1,12 +1,15 @@
 /* Stand-in for the Windows DLLs the program calls, as one Linux shared library (libwinapi.so,
- * wired by stubs/app.config): kernel32.dll (file attributes and handles, working-set trim) and
- * shell32.dll (change notices; there is no shell here). Windows' wide strings are UTF-16. */
+ * wired by stubs/app.config): cldapi.dll, the Cloud Files API, as a filter-less platform over the
+ * local file system; kernel32.dll (file attributes and handles, working-set trim); shell32.dll
+ * (change notices; there is no shell here). Windows' wide strings are UTF-16; errors are
+ * Windows' own HRESULTs. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
 #include <iconv.h>
 #include <limits.h>
 #include <malloc.h>
+#include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -22,6 +25,10 @@
 #define WRITE_ACCESS 0x40000006u /* GENERIC_WRITE | FILE_APPEND_DATA | FILE_WRITE_DATA */
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_ACCESS_DENIED 5
+#define ERROR_CLOUD_FILE_ALREADY_CONNECTED 378
+#define S_OK 0
+#define E_INVALIDARG ((int32_t)0x80070057)
+#define HR(code) ((int32_t)(0x80070000u | (code)))
 
 /* Converts between UTF-16LE and UTF-8 (either way); the result is zero-terminated, the caller frees it. */
 static char *conv(const char *to, const char *from, const char *in, size_t len, size_t *outlen)
@@ -40,6 +47,12 @@ static char *u8(const uint16_t *w)
     size_t n = 0;
     while (w[n]) n++;
     return conv("UTF-8", "UTF-16LE", (const char *)w, 2 * n, NULL);
+}
+
+/* HRESULT of the last failed system call. */
+static int32_t hr_errno(void)
+{
+    return HR(errno == ENOENT || errno == ENOTDIR ? ERROR_FILE_NOT_FOUND : ERROR_ACCESS_DENIED);
 }
 
 /* ---------------- kernel32.dll ---------------- */
@@ -101,4 +114,69 @@ int SetProcessWorkingSetSize(void *process, intptr_t min, intptr_t max)
 
 void SHChangeNotify(int event_id, unsigned flags, const void *item1, const void *item2)
 {
+}
+
+/* ---------------- cldapi.dll ---------------- */
+
+typedef void (*CF_CALLBACK)(const void *info, const void *params);
+typedef struct { int32_t Type; CF_CALLBACK Callback; } CF_CALLBACK_REGISTRATION;
+#define CF_CALLBACK_TYPE_FETCH_DATA 0
+#define CF_CALLBACK_TYPE_CANCEL_FETCH_DATA 2
+#define CF_CALLBACK_TYPE_NONE (-1)
+
+/* A connected sync root: its real path and the callbacks it registered. */
+struct root
+{
+    struct root *next;
+    int64_t key;
+    char *path;
+    void *context;
+    CF_CALLBACK fetch, cancel;
+};
+
+static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
+static struct root *roots;
+static int64_t last_key;
+
+int32_t CfConnectSyncRoot(const uint16_t *sync_root_path, const CF_CALLBACK_REGISTRATION *table, void *context,
+                          int32_t flags, int64_t *key)
+{
+    char *p = u8(sync_root_path), *path = realpath(p, NULL);
+    int32_t hr = path ? S_OK : hr_errno();
+    free(p);
+    pthread_mutex_lock(&mu);
+    for (struct root *r = roots; r && path; r = r->next)
+        if (strcmp(r->path, path) == 0) hr = HR(ERROR_CLOUD_FILE_ALREADY_CONNECTED);
+    if (hr == S_OK)
+    {
+        struct root *r = calloc(1, sizeof *r);
+        r->key = *key = ++last_key;
+        r->path = path;
+        r->context = context;
+        for (; table->Type != CF_CALLBACK_TYPE_NONE; table++)
+            if (table->Type == CF_CALLBACK_TYPE_FETCH_DATA) r->fetch = table->Callback;
+            else if (table->Type == CF_CALLBACK_TYPE_CANCEL_FETCH_DATA) r->cancel = table->Callback;
+        r->next = roots;
+        roots = r;
+    }
+    else free(path);
+    pthread_mutex_unlock(&mu);
+    return hr;
+}
+
+int32_t CfDisconnectSyncRoot(int64_t key)
+{
+    int32_t hr = E_INVALIDARG;
+    pthread_mutex_lock(&mu);
+    for (struct root **at = &roots, *r; (r = *at); at = &r->next)
+        if (r->key == key)
+        {
+            *at = r->next;
+            free(r->path);
+            free(r);
+            hr = S_OK;
+            break;
+        }
+    pthread_mutex_unlock(&mu);
+    return hr;
 }
