@@ -6,6 +6,7 @@
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
+#include <ftw.h>
 #include <iconv.h>
 #include <limits.h>
 #include <malloc.h>
@@ -16,16 +17,28 @@
 #include <string.h>
 #include <sys/mman.h>
 #include <sys/stat.h>
+#include <sys/xattr.h>
+#include <time.h>
 #include <unistd.h>
 
 #define INVALID_FILE_ATTRIBUTES 0xFFFFFFFFu
 #define FILE_ATTRIBUTE_DIRECTORY 0x10u
 #define FILE_ATTRIBUTE_NORMAL 0x80u
+#define FILE_ATTRIBUTE_REPARSE_POINT 0x400u
+#define FILE_ATTRIBUTE_PINNED 0x80000u
+#define FILE_ATTRIBUTE_UNPINNED 0x100000u
+#define FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS 0x400000u
 #define FILE_FLAG_BACKUP_SEMANTICS 0x02000000u
 #define WRITE_ACCESS 0x40000006u /* GENERIC_WRITE | FILE_APPEND_DATA | FILE_WRITE_DATA */
 #define ERROR_FILE_NOT_FOUND 2
 #define ERROR_ACCESS_DENIED 5
+#define ERROR_INVALID_HANDLE 6
+#define ERROR_ALREADY_EXISTS 183
+#define ERROR_MORE_DATA 234
+#define ERROR_NOT_A_CLOUD_FILE 376
+#define ERROR_CLOUD_FILE_NOT_IN_SYNC 377
 #define ERROR_CLOUD_FILE_ALREADY_CONNECTED 378
+#define ERROR_CLOUD_FILE_PINNED 392
 #define S_OK 0
 #define E_INVALIDARG ((int32_t)0x80070057)
 #define HR(code) ((int32_t)(0x80070000u | (code)))
@@ -52,7 +65,45 @@ static char *u8(const uint16_t *w)
 /* HRESULT of the last failed system call. */
 static int32_t hr_errno(void)
 {
-    return HR(errno == ENOENT || errno == ENOTDIR ? ERROR_FILE_NOT_FOUND : ERROR_ACCESS_DENIED);
+    return HR(errno == ENOENT || errno == ENOTDIR ? ERROR_FILE_NOT_FOUND : errno == EEXIST ? ERROR_ALREADY_EXISTS : ERROR_ACCESS_DENIED);
+}
+
+/* A placeholder's state lives in user xattrs of the file, so it lasts and a change raises
+ * IN_ATTRIB: its identity (present on every placeholder), pin state, in-sync state and whether it
+ * is online-only (its data not here). A missing number reads 0. */
+#define X_IDENTITY "user.cf.identity"
+#define X_PIN "user.cf.pin"
+#define X_INSYNC "user.cf.insync"
+#define X_ONLINE "user.cf.online"
+#define CF_PIN_STATE_PINNED 1
+#define CF_PIN_STATE_UNPINNED 2
+
+static int is_placeholder(const char *p)
+{
+    return getxattr(p, X_IDENTITY, NULL, 0) >= 0;
+}
+
+static int get_state(const char *p, const char *name)
+{
+    char b[8] = "";
+    return getxattr(p, name, b, sizeof b - 1) > 0 ? atoi(b) : 0;
+}
+
+static void set_state(const char *p, const char *name, int value)
+{
+    char b[8];
+    setxattr(p, name, b, snprintf(b, sizeof b, "%d", value), 0);
+}
+
+/* The path behind a handle, or NULL with *hr set; a placeholder's only when must_be_placeholder. */
+static char *handle_path(intptr_t h, int must_be_placeholder, int32_t *hr)
+{
+    char link[32], *p;
+    snprintf(link, sizeof link, "/proc/self/fd/%d", (int)h);
+    p = realpath(link, NULL);
+    *hr = !p ? HR(ERROR_INVALID_HANDLE) : must_be_placeholder && !is_placeholder(p) ? HR(ERROR_NOT_A_CLOUD_FILE) : S_OK;
+    if (*hr != S_OK) free(p);
+    return *hr == S_OK ? p : NULL;
 }
 
 /* ---------------- kernel32.dll ---------------- */
@@ -63,7 +114,14 @@ uint32_t GetFileAttributesW(const uint16_t *name)
     struct stat st;
     uint32_t a = INVALID_FILE_ATTRIBUTES;
     if (stat(p, &st) != 0) errno = ERROR_FILE_NOT_FOUND;
-    else a = S_ISDIR(st.st_mode) ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL;
+    else if (!is_placeholder(p)) a = S_ISDIR(st.st_mode) ? FILE_ATTRIBUTE_DIRECTORY : FILE_ATTRIBUTE_NORMAL;
+    else
+    {
+        int pin = get_state(p, X_PIN);
+        a = (S_ISDIR(st.st_mode) ? FILE_ATTRIBUTE_DIRECTORY : 0) | FILE_ATTRIBUTE_REPARSE_POINT
+            | (get_state(p, X_ONLINE) ? FILE_ATTRIBUTE_RECALL_ON_DATA_ACCESS : 0)
+            | (pin == CF_PIN_STATE_PINNED ? FILE_ATTRIBUTE_PINNED : pin == CF_PIN_STATE_UNPINNED ? FILE_ATTRIBUTE_UNPINNED : 0);
+    }
     free(p);
     return a;
 }
@@ -178,5 +236,171 @@ int32_t CfDisconnectSyncRoot(int64_t key)
             break;
         }
     pthread_mutex_unlock(&mu);
+    return hr;
+}
+
+/* The connected root that holds a path, or NULL; called with mu held. */
+static struct root *root_of(const char *p)
+{
+    for (struct root *r = roots; r; r = r->next)
+        if (strncmp(p, r->path, strlen(r->path)) == 0 && p[strlen(r->path)] == '/') return r;
+    return NULL;
+}
+
+typedef struct
+{
+    int64_t CreationTime, LastAccessTime, LastWriteTime, ChangeTime;
+    uint32_t FileAttributes;
+    int64_t FileSize;
+} CF_FS_METADATA;
+
+typedef struct
+{
+    const uint16_t *RelativeFileName;
+    CF_FS_METADATA FsMetadata;
+    const void *FileIdentity;
+    uint32_t FileIdentityLength;
+    int32_t Flags;
+    int32_t Result;
+    int64_t CreateUsn;
+} CF_PLACEHOLDER_CREATE_INFO;
+
+#define CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC 2
+#define CF_CONVERT_FLAG_MARK_IN_SYNC 1
+#define CF_SET_PIN_FLAG_RECURSE 1
+
+/* A FILETIME (100 ns since 1601) as a Unix time. */
+static struct timespec unix_time(int64_t filetime)
+{
+    int64_t t = filetime - 116444736000000000LL;
+    struct timespec ts = { t / 10000000, t % 10000000 * 100 };
+    return ts;
+}
+
+/* Each entry becomes an online-only file of its size, with no data, or a folder. An existing name
+ * fails that entry alone; the call fails when any entry failed. */
+int32_t CfCreatePlaceholders(const uint16_t *base_directory, CF_PLACEHOLDER_CREATE_INFO *items, uint32_t count,
+                             int32_t flags, uint32_t *entries_processed)
+{
+    char *dir = u8(base_directory);
+    int32_t hr = S_OK;
+    for (uint32_t i = 0; i < count; i++)
+    {
+        CF_PLACEHOLDER_CREATE_INFO *it = &items[i];
+        char *name = u8(it->RelativeFileName), *p = malloc(strlen(dir) + strlen(name) + 2);
+        int folder = (it->FsMetadata.FileAttributes & FILE_ATTRIBUTE_DIRECTORY) != 0, fd = -1;
+        sprintf(p, "%s/%s", dir, name);
+        if (folder ? mkdir(p, 0777) == 0
+                   : (fd = open(p, O_WRONLY | O_CREAT | O_EXCL, 0666)) >= 0 && ftruncate(fd, it->FsMetadata.FileSize) == 0)
+        {
+            struct timespec times[2] = { unix_time(it->FsMetadata.LastAccessTime), unix_time(it->FsMetadata.LastWriteTime) };
+            setxattr(p, X_IDENTITY, it->FileIdentity, it->FileIdentityLength, 0);
+            set_state(p, X_INSYNC, (it->Flags & CF_PLACEHOLDER_CREATE_FLAG_MARK_IN_SYNC) != 0);
+            if (!folder) set_state(p, X_ONLINE, 1);
+            utimensat(AT_FDCWD, p, times, 0);
+            it->Result = S_OK;
+        }
+        else hr = it->Result = hr_errno();
+        if (fd >= 0) close(fd);
+        free(name);
+        free(p);
+    }
+    free(dir);
+    *entries_processed = count;
+    return hr;
+}
+
+/* CF_PLACEHOLDER_BASIC_INFO: PinState, InSyncState, FileId, SyncRootFileId, FileIdentityLength,
+ * then the identity from offset 28. What does not fit is cut off with ERROR_MORE_DATA. */
+int32_t CfGetPlaceholderInfo(intptr_t h, int32_t info_class, uint8_t *buffer, uint32_t length, uint32_t *returned)
+{
+    int32_t hr;
+    char *p = handle_path(h, 1, &hr);
+    uint8_t info[28 + 4096];
+    struct stat st, rst;
+    if (!p) return hr;
+    int32_t head[2] = { get_state(p, X_PIN), get_state(p, X_INSYNC) };
+    ssize_t n = getxattr(p, X_IDENTITY, info + 28, sizeof info - 28);
+    uint32_t id_length = n > 0 ? n : 0, total = 28 + id_length;
+    int64_t ids[2] = { stat(p, &st) == 0 ? (int64_t)st.st_ino : 0, 0 };
+    pthread_mutex_lock(&mu);
+    struct root *r = root_of(p);
+    if (r && stat(r->path, &rst) == 0) ids[1] = rst.st_ino;
+    pthread_mutex_unlock(&mu);
+    memcpy(info, head, 8);
+    memcpy(info + 8, ids, 16);
+    memcpy(info + 24, &id_length, 4);
+    *returned = total < length ? total : length;
+    memcpy(buffer, info, *returned);
+    free(p);
+    return total > length ? HR(ERROR_MORE_DATA) : S_OK;
+}
+
+int32_t CfConvertToPlaceholder(intptr_t h, const void *identity, uint32_t identity_length, int32_t flags, void *usn,
+                               void *overlapped)
+{
+    int32_t hr;
+    char *p = handle_path(h, 0, &hr);
+    if (!p) return hr;
+    if (setxattr(p, X_IDENTITY, identity, identity_length, 0) != 0) hr = hr_errno();
+    else set_state(p, X_INSYNC, (flags & CF_CONVERT_FLAG_MARK_IN_SYNC) != 0);
+    free(p);
+    return hr;
+}
+
+int32_t CfSetInSyncState(intptr_t h, int32_t in_sync_state, int32_t flags, void *usn)
+{
+    int32_t hr;
+    char *p = handle_path(h, 1, &hr);
+    if (p) set_state(p, X_INSYNC, in_sync_state);
+    free(p);
+    return hr;
+}
+
+static int pin_value;
+
+static int pin_one(const char *p, const struct stat *st, int type, struct FTW *ftw)
+{
+    if (is_placeholder(p)) set_state(p, X_PIN, pin_value);
+    return 0;
+}
+
+/* RECURSE on a folder sets every placeholder in it, the folder included. */
+int32_t CfSetPinState(intptr_t h, int32_t pin_state, int32_t flags, void *overlapped)
+{
+    int32_t hr;
+    struct stat st;
+    char *p = handle_path(h, 0, &hr);
+    if (!p) return hr;
+    if ((flags & CF_SET_PIN_FLAG_RECURSE) && stat(p, &st) == 0 && S_ISDIR(st.st_mode))
+    {
+        pthread_mutex_lock(&mu);
+        pin_value = pin_state;
+        nftw(p, pin_one, 16, FTW_PHYS);
+        pthread_mutex_unlock(&mu);
+    }
+    else if (is_placeholder(p)) set_state(p, X_PIN, pin_state);
+    else hr = HR(ERROR_NOT_A_CLOUD_FILE);
+    free(p);
+    return hr;
+}
+
+/* Drops the whole file's data, keeping its size and times; a pinned or not-in-sync file is refused. */
+int32_t CfDehydratePlaceholder(intptr_t h, int64_t offset, int64_t length, int32_t flags, void *overlapped)
+{
+    int32_t hr;
+    struct stat st;
+    char *p = handle_path(h, 1, &hr);
+    if (!p) return hr;
+    if (get_state(p, X_PIN) == CF_PIN_STATE_PINNED) hr = HR(ERROR_CLOUD_FILE_PINNED);
+    else if (!get_state(p, X_INSYNC)) hr = HR(ERROR_CLOUD_FILE_NOT_IN_SYNC);
+    else if (stat(p, &st) != 0 || truncate(p, 0) != 0 || truncate(p, st.st_size) != 0) hr = hr_errno();
+    else
+    {
+        struct timespec times[2] = { st.st_atim, st.st_mtim };
+        utimensat(AT_FDCWD, p, times, 0);
+        set_state(p, X_ONLINE, 1);
+    }
+    free(p);
     return hr;
 }
