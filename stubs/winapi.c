@@ -2,7 +2,8 @@
  * wired by stubs/app.config): cldapi.dll, the Cloud Files API, as a filter-less platform over the
  * local file system; kernel32.dll (file attributes and handles, working-set trim); shell32.dll
  * (change notices; there is no shell here). Windows' wide strings are UTF-16; errors are
- * Windows' own HRESULTs. */
+ * Windows' own HRESULTs. A hydration waits 60 s for its data, as on Windows, or the seconds that
+ * the environment variable CFSTUB_FETCH_TIMEOUT gives. */
 #define _GNU_SOURCE
 #include <errno.h>
 #include <fcntl.h>
@@ -35,10 +36,14 @@
 #define ERROR_INVALID_HANDLE 6
 #define ERROR_ALREADY_EXISTS 183
 #define ERROR_MORE_DATA 234
+#define ERROR_CLOUD_FILE_PROVIDER_NOT_RUNNING 362
 #define ERROR_NOT_A_CLOUD_FILE 376
 #define ERROR_CLOUD_FILE_NOT_IN_SYNC 377
 #define ERROR_CLOUD_FILE_ALREADY_CONNECTED 378
+#define ERROR_CLOUD_FILE_INVALID_REQUEST 380
+#define ERROR_CLOUD_FILE_UNSUCCESSFUL 389
 #define ERROR_CLOUD_FILE_PINNED 392
+#define ERROR_CLOUD_FILE_REQUEST_TIMEOUT 426
 #define S_OK 0
 #define E_INVALIDARG ((int32_t)0x80070057)
 #define HR(code) ((int32_t)(0x80070000u | (code)))
@@ -192,8 +197,19 @@ struct root
     CF_CALLBACK fetch, cancel;
 };
 
+/* A hydration waiting for its data, keyed by its transfer key. */
+struct transfer
+{
+    struct transfer *next;
+    int64_t key, root_key, size, received;
+    const char *path;
+    enum { PENDING, DONE, FAILED } state;
+};
+
 static pthread_mutex_t mu = PTHREAD_MUTEX_INITIALIZER;
+static pthread_cond_t arrived = PTHREAD_COND_INITIALIZER;
 static struct root *roots;
+static struct transfer *transfers;
 static int64_t last_key;
 
 int32_t CfConnectSyncRoot(const uint16_t *sync_root_path, const CF_CALLBACK_REGISTRATION *table, void *context,
@@ -235,6 +251,9 @@ int32_t CfDisconnectSyncRoot(int64_t key)
             hr = S_OK;
             break;
         }
+    for (struct transfer *t = transfers; t; t = t->next)
+        if (t->root_key == key && t->state == PENDING) t->state = FAILED;
+    pthread_cond_broadcast(&arrived);
     pthread_mutex_unlock(&mu);
     return hr;
 }
@@ -402,5 +421,150 @@ int32_t CfDehydratePlaceholder(intptr_t h, int64_t offset, int64_t length, int32
         set_state(p, X_ONLINE, 1);
     }
     free(p);
+    return hr;
+}
+
+typedef struct
+{
+    uint32_t StructSize;
+    int64_t ConnectionKey;
+    void *CallbackContext;
+    const uint16_t *VolumeGuidName, *VolumeDosName;
+    uint32_t VolumeSerialNumber;
+    int64_t SyncRootFileId;
+    const void *SyncRootIdentity;
+    uint32_t SyncRootIdentityLength;
+    int64_t FileId, FileSize;
+    const void *FileIdentity;
+    uint32_t FileIdentityLength;
+    const uint16_t *NormalizedPath;
+    int64_t TransferKey;
+    uint8_t PriorityHint;
+    const void *CorrelationVector, *ProcessInfo;
+    int64_t RequestKey;
+} CF_CALLBACK_INFO;
+
+/* Asks the connected root holding the file for its data and waits until CfExecute has written it
+ * all, a failure status arrives or the time is up; then the root is told the fetch is canceled. */
+static int32_t fetch(const char *p, const struct stat *st)
+{
+    uint8_t identity[4096];
+    ssize_t n = getxattr(p, X_IDENTITY, identity, sizeof identity);
+    char *wide = conv("UTF-16LE", "UTF-8", p, strlen(p), NULL);
+    const char *timeout = getenv("CFSTUB_FETCH_TIMEOUT");
+    struct transfer t = { .path = p, .size = st->st_size };
+    CF_CALLBACK_INFO info = { .StructSize = sizeof info, .FileId = st->st_ino, .FileSize = st->st_size,
+                              .FileIdentity = identity, .FileIdentityLength = n > 0 ? n : 0, .NormalizedPath = (uint16_t *)wide };
+    CF_CALLBACK on_fetch = NULL, on_cancel = NULL;
+    struct timespec until;
+    clock_gettime(CLOCK_REALTIME, &until);
+    until.tv_sec += timeout ? atoi(timeout) : 60;
+
+    pthread_mutex_lock(&mu);
+    struct root *r = root_of(p);
+    if (r && r->fetch)
+    {
+        struct stat rst;
+        info.ConnectionKey = t.root_key = r->key;
+        info.CallbackContext = r->context;
+        info.SyncRootFileId = stat(r->path, &rst) == 0 ? (int64_t)rst.st_ino : 0;
+        info.TransferKey = t.key = ++last_key;
+        info.RequestKey = ++last_key;
+        on_fetch = r->fetch;
+        on_cancel = r->cancel;
+        t.next = transfers;
+        transfers = &t;
+    }
+    pthread_mutex_unlock(&mu);
+    if (!on_fetch)
+    {
+        free(wide);
+        return HR(ERROR_CLOUD_FILE_PROVIDER_NOT_RUNNING);
+    }
+    on_fetch(&info, NULL); /* the program reads no fetch parameters */
+
+    pthread_mutex_lock(&mu);
+    while (t.state == PENDING && pthread_cond_timedwait(&arrived, &mu, &until) == 0) {}
+    for (struct transfer **at = &transfers; *at; at = &(*at)->next)
+        if (*at == &t)
+        {
+            *at = t.next;
+            break;
+        }
+    pthread_mutex_unlock(&mu);
+    if (t.state == PENDING && on_cancel) on_cancel(&info, NULL);
+    free(wide);
+    return t.state == DONE ? S_OK : t.state == FAILED ? HR(ERROR_CLOUD_FILE_UNSUCCESSFUL) : HR(ERROR_CLOUD_FILE_REQUEST_TIMEOUT);
+}
+
+/* A file that holds its data is done at once; an online-only one is fetched, keeping its times. */
+int32_t CfHydratePlaceholder(intptr_t h, int64_t offset, int64_t length, int32_t flags, void *overlapped)
+{
+    int32_t hr;
+    struct stat st;
+    char *p = handle_path(h, 1, &hr);
+    if (!p) return hr;
+    if (stat(p, &st) != 0) hr = hr_errno();
+    else if (get_state(p, X_ONLINE) && (st.st_size == 0 || (hr = fetch(p, &st)) == S_OK))
+    {
+        struct timespec times[2] = { st.st_atim, st.st_mtim };
+        utimensat(AT_FDCWD, p, times, 0);
+        set_state(p, X_ONLINE, 0);
+    }
+    free(p);
+    return hr;
+}
+
+typedef struct
+{
+    uint32_t StructSize;
+    int32_t Type;
+    int64_t ConnectionKey, TransferKey;
+    const void *CorrelationVector, *SyncStatus;
+    int64_t RequestKey;
+} CF_OPERATION_INFO;
+
+typedef struct
+{
+    uint32_t ParamSize;
+    struct
+    {
+        int32_t Flags, CompletionStatus;
+        const void *Buffer;
+        int64_t Offset, Length;
+    } TransferData;
+} CF_OPERATION_PARAMETERS;
+
+#define CF_OPERATION_TYPE_TRANSFER_DATA 0
+
+/* TRANSFER_DATA for a pending fetch: a failure status ends it as failed; else the data is written
+ * in 4 KiB blocks, but for the range that ends the file, and the last byte completes it. */
+int32_t CfExecute(const CF_OPERATION_INFO *op, const CF_OPERATION_PARAMETERS *params)
+{
+    int64_t offset = params->TransferData.Offset, length = params->TransferData.Length;
+    int32_t hr = HR(ERROR_CLOUD_FILE_INVALID_REQUEST);
+    struct transfer *t;
+    if (op->Type != CF_OPERATION_TYPE_TRANSFER_DATA) return E_INVALIDARG;
+    pthread_mutex_lock(&mu);
+    for (t = transfers; t && !(t->key == op->TransferKey && t->root_key == op->ConnectionKey); t = t->next) {}
+    if (!t || t->state != PENDING) {}
+    else if (params->TransferData.CompletionStatus != 0)
+    {
+        t->state = FAILED;
+        hr = S_OK;
+    }
+    else if (offset % 4096 == 0 && offset + length <= t->size && (length % 4096 == 0 || offset + length == t->size))
+    {
+        int fd = open(t->path, O_WRONLY);
+        if (fd >= 0 && pwrite(fd, params->TransferData.Buffer, length, offset) == length)
+        {
+            hr = S_OK;
+            if ((t->received += length) >= t->size) t->state = DONE;
+        }
+        else hr = hr_errno();
+        if (fd >= 0) close(fd);
+    }
+    pthread_cond_broadcast(&arrived);
+    pthread_mutex_unlock(&mu);
     return hr;
 }
