@@ -424,6 +424,24 @@ int32_t CfDehydratePlaceholder(intptr_t h, int64_t offset, int64_t length, int32
     return hr;
 }
 
+/* Back to a plain file that keeps its data; an online-only file has none to keep. */
+int32_t CfRevertPlaceholder(intptr_t h, int32_t flags, void *overlapped)
+{
+    int32_t hr;
+    char *p = handle_path(h, 1, &hr);
+    if (!p) return hr;
+    if (get_state(p, X_ONLINE)) hr = HR(ERROR_CLOUD_FILE_INVALID_REQUEST);
+    else
+    {
+        removexattr(p, X_IDENTITY);
+        removexattr(p, X_PIN);
+        removexattr(p, X_INSYNC);
+        removexattr(p, X_ONLINE);
+    }
+    free(p);
+    return hr;
+}
+
 typedef struct
 {
     uint32_t StructSize;
