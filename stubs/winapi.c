@@ -187,11 +187,11 @@ typedef struct { int32_t Type; CF_CALLBACK Callback; } CF_CALLBACK_REGISTRATION;
 #define CF_CALLBACK_TYPE_CANCEL_FETCH_DATA 2
 #define CF_CALLBACK_TYPE_NONE (-1)
 
-/* A connected sync root: its real path and the callbacks it registered. */
+/* A connected sync root: its real path, its file id and the callbacks it registered. */
 struct root
 {
     struct root *next;
-    int64_t key;
+    int64_t key, file_id;
     char *path;
     void *context;
     CF_CALLBACK fetch, cancel;
@@ -224,7 +224,9 @@ int32_t CfConnectSyncRoot(const uint16_t *sync_root_path, const CF_CALLBACK_REGI
     if (hr == S_OK)
     {
         struct root *r = calloc(1, sizeof *r);
+        struct stat st;
         r->key = *key = ++last_key;
+        r->file_id = stat(path, &st) == 0 ? (int64_t)st.st_ino : 0;
         r->path = path;
         r->context = context;
         for (; table->Type != CF_CALLBACK_TYPE_NONE; table++)
@@ -336,7 +338,7 @@ int32_t CfGetPlaceholderInfo(intptr_t h, int32_t info_class, uint8_t *buffer, ui
     int32_t hr;
     char *p = handle_path(h, 1, &hr);
     uint8_t info[28 + 4096];
-    struct stat st, rst;
+    struct stat st;
     if (!p) return hr;
     int32_t head[2] = { get_state(p, X_PIN), get_state(p, X_INSYNC) };
     ssize_t n = getxattr(p, X_IDENTITY, info + 28, sizeof info - 28);
@@ -344,7 +346,7 @@ int32_t CfGetPlaceholderInfo(intptr_t h, int32_t info_class, uint8_t *buffer, ui
     int64_t ids[2] = { stat(p, &st) == 0 ? (int64_t)st.st_ino : 0, 0 };
     pthread_mutex_lock(&mu);
     struct root *r = root_of(p);
-    if (r && stat(r->path, &rst) == 0) ids[1] = rst.st_ino;
+    if (r) ids[1] = r->file_id;
     pthread_mutex_unlock(&mu);
     memcpy(info, head, 8);
     memcpy(info + 8, ids, 16);
@@ -482,10 +484,9 @@ static int32_t fetch(const char *p, const struct stat *st)
     struct root *r = root_of(p);
     if (r && r->fetch)
     {
-        struct stat rst;
         info.ConnectionKey = t.root_key = r->key;
         info.CallbackContext = r->context;
-        info.SyncRootFileId = stat(r->path, &rst) == 0 ? (int64_t)rst.st_ino : 0;
+        info.SyncRootFileId = r->file_id;
         info.TransferKey = t.key = ++last_key;
         info.RequestKey = ++last_key;
         on_fetch = r->fetch;
