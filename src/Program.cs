@@ -897,8 +897,10 @@ namespace VelsaVan.Shell
                     fs.Position = f.Sent;
                     int got = 0;
                     while (got < want) { int r = fs.Read(buf, got, want - got); if (r <= 0) break; got += r; }
-                    // A short or empty read means the source file is still growing. The loop stops
-                    // and the next command resumes from f.Sent.
+                    // A short or empty read means the source file is still growing. Until done, only
+                    // its whole 4 KiB blocks go out short of the file's end; the loop stops and the
+                    // next command resumes from f.Sent.
+                    if (!done && f.Sent + got < f.Size) got -= got % 4096;
                     if (got <= 0) break;
                     int hr = Transfer(f, buf, got, f.Sent, Native.STATUS_SUCCESS);
                     if (hr != 0)

@@ -41,6 +41,10 @@ namespace VelsaVan.Shell.Tests
                 Assert.Equal(10000, fetch.GetProperty("size").GetInt64());
 
                 Assert.Equal(4096, sh.Call(new { cmd = "data", key, file = source, have = 5000 }).GetProperty("sent").GetInt64());
+                // the client says 9000 bytes are there, but only 6000 can be read yet: no partial block goes out
+                string part = Path.Combine(sh.Home, "part.bin");
+                File.WriteAllBytes(part, File.ReadAllBytes(source)[..6000]);
+                Assert.Equal(4096, sh.Call(new { cmd = "data", key, file = part, have = 9000 }).GetProperty("sent").GetInt64());
                 Assert.Equal(10000, sh.Call(new { cmd = "data", key, file = source, done = true }).GetProperty("sent").GetInt64());
                 var hydrated = sh.Event("hydrated");
                 Assert.Equal(path, hydrated.GetProperty("path").GetString());
