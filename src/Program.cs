@@ -293,7 +293,7 @@ namespace VelsaVan.Shell
                 var info = new StorageProviderSyncRootInfo();
                 info.Id = id;
                 info.Path = Wait(StorageFolder.GetFolderFromPathAsync(path));
-                info.DisplayNameResource = (S(m, "name").Length > 0 ? S(m, "name") : "VelsaVan");
+                info.DisplayNameResource = S(m, "name").Length > 0 ? S(m, "name") : "VelsaVan";
                 info.IconResource = S(m, "icon");
                 info.HydrationPolicy = StorageProviderHydrationPolicy.Full;
                 info.HydrationPolicyModifier = StorageProviderHydrationPolicyModifier.AutoDehydrationAllowed;
@@ -638,7 +638,7 @@ namespace VelsaVan.Shell
                 // the chain. An explicit pinned or unpinned state is left alone unless it moves
                 // into or out of excluded.
                 int r = 0;
-                if (((p[1] == 1) != want)) r = Native.CfSetInSyncState(h, want ? Native.CF_IN_SYNC_STATE_IN_SYNC : Native.CF_IN_SYNC_STATE_NOT_IN_SYNC, Native.CF_SET_IN_SYNC_FLAG_NONE, IntPtr.Zero);
+                if ((p[1] == 1) != want) r = Native.CfSetInSyncState(h, want ? Native.CF_IN_SYNC_STATE_IN_SYNC : Native.CF_IN_SYNC_STATE_NOT_IN_SYNC, Native.CF_SET_IN_SYNC_FLAG_NONE, IntPtr.Zero);
                 if (r == 0 && s == "excluded" && p[0] != Native.CF_PIN_STATE_EXCLUDED)
                     r = Native.CfSetPinState(h, Native.CF_PIN_STATE_EXCLUDED, Native.CF_SET_PIN_FLAG_NONE, IntPtr.Zero);
                 if (r == 0 && s != "excluded" && p[0] == Native.CF_PIN_STATE_EXCLUDED)
@@ -747,7 +747,7 @@ namespace VelsaVan.Shell
                     ci[i].FsMetadata = new Native.CF_FS_METADATA();
                     ci[i].FsMetadata.CreationTime = modified; ci[i].FsMetadata.LastAccessTime = modified;
                     ci[i].FsMetadata.LastWriteTime = modified; ci[i].FsMetadata.ChangeTime = modified;
-                    ci[i].FsMetadata.FileAttributes = (uint)(isDir ? Native.FILE_ATTRIBUTE_DIRECTORY : Native.FILE_ATTRIBUTE_NORMAL);
+                    ci[i].FsMetadata.FileAttributes = isDir ? Native.FILE_ATTRIBUTE_DIRECTORY : Native.FILE_ATTRIBUTE_NORMAL;
                     ci[i].FsMetadata.FileSize = isDir ? 0 : L(e, "size");
                     ci[i].FileIdentity = gh.AddrOfPinnedObject();
                     ci[i].FileIdentityLength = (uint)idb.Length;
@@ -893,7 +893,7 @@ namespace VelsaVan.Shell
                 // only bytes not yet transferred, in chunks of at most 1 MiB.
                 while (f.Sent < send)
                 {
-                    int want = (int)Math.Min((long)CHUNK, send - f.Sent);
+                    int want = (int)Math.Min(CHUNK, send - f.Sent);
                     fs.Position = f.Sent;
                     int got = 0;
                     while (got < want) { int r = fs.Read(buf, got, want - got); if (r <= 0) break; got += r; }
