@@ -632,13 +632,13 @@ namespace VelsaVan.Shell
                     if (c != 0) return c;
                     // A fresh conversion already carries the wanted in-sync state, so the
                     // CfSetInSyncState call below is skipped.
-                    p = new[] { Native.CF_PIN_STATE_UNSPECIFIED, want ? 1 : 0 };
+                    p = new[] { Native.CF_PIN_STATE_UNSPECIFIED, want ? Native.CF_IN_SYNC_STATE_IN_SYNC : Native.CF_IN_SYNC_STATE_NOT_IN_SYNC };
                 }
                 // Each step runs only if the one before it returned 0, so the first failure ends
                 // the chain. An explicit pinned or unpinned state is left alone unless it moves
                 // into or out of excluded.
                 int r = 0;
-                if ((p[1] == 1) != want) r = Native.CfSetInSyncState(h, want ? Native.CF_IN_SYNC_STATE_IN_SYNC : Native.CF_IN_SYNC_STATE_NOT_IN_SYNC, Native.CF_SET_IN_SYNC_FLAG_NONE, IntPtr.Zero);
+                if ((p[1] == Native.CF_IN_SYNC_STATE_IN_SYNC) != want) r = Native.CfSetInSyncState(h, want ? Native.CF_IN_SYNC_STATE_IN_SYNC : Native.CF_IN_SYNC_STATE_NOT_IN_SYNC, Native.CF_SET_IN_SYNC_FLAG_NONE, IntPtr.Zero);
                 if (r == 0 && s == "excluded" && p[0] != Native.CF_PIN_STATE_EXCLUDED)
                     r = Native.CfSetPinState(h, Native.CF_PIN_STATE_EXCLUDED, Native.CF_SET_PIN_FLAG_NONE, IntPtr.Zero);
                 if (r == 0 && s != "excluded" && p[0] == Native.CF_PIN_STATE_EXCLUDED)
@@ -796,7 +796,7 @@ namespace VelsaVan.Shell
             // Any pin value other than "pinned" or "unpinned" becomes unspecified. A folder pin
             // recurses.
             int p = pin == "pinned" ? Native.CF_PIN_STATE_PINNED : (pin == "unpinned" ? Native.CF_PIN_STATE_UNPINNED : Native.CF_PIN_STATE_UNSPECIFIED);
-            int hr = WithHandle(path, dir, delegate(IntPtr h) { return Native.CfSetPinState(h, p, dir ? Native.CF_SET_PIN_FLAG_RECURSE : 0, IntPtr.Zero); });
+            int hr = WithHandle(path, dir, delegate(IntPtr h) { return Native.CfSetPinState(h, p, dir ? Native.CF_SET_PIN_FLAG_RECURSE : Native.CF_SET_PIN_FLAG_NONE, IntPtr.Zero); });
             return Obj("ok", hr == 0, "hr", "0x" + hr.ToString("x8"));
         }
 
