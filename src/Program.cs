@@ -135,11 +135,10 @@ namespace VelsaVan.Shell
 
         private static void Serve()
         {
-            var outStream = Console.OpenStandardOutput();
             // The console writer is replaced by UTF-8 without BOM and "\n" line ends, so the first
             // line carries no BOM and lines end in LF whatever the console code page. This must
             // happen before "hello" is sent.
-            var sw = new StreamWriter(outStream, new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
+            var sw = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true, NewLine = "\n" };
             Console.SetOut(sw);
             var inp = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
             Send(Obj("ev", "hello", "version", "1.0.0", "pid", Process.GetCurrentProcess().Id, "sid", Sid()));
@@ -613,9 +612,9 @@ namespace VelsaVan.Shell
         /// <summary>synced | modified | excluded | error.</summary>
         private static string SetState(string path, string s, string identity, bool keep)
         {
-            uint a0 = Native.GetFileAttributesW(path);
-            if (a0 == Native.INVALID_FILE_ATTRIBUTES) return "gone";  // removed since the scan
-            bool dir = (a0 & Native.FILE_ATTRIBUTE_DIRECTORY) != 0;
+            uint a = Native.GetFileAttributesW(path);
+            if (a == Native.INVALID_FILE_ATTRIBUTES) return "gone";  // removed since the scan
+            bool dir = (a & Native.FILE_ATTRIBUTE_DIRECTORY) != 0;
 
             // convert a plain file to a placeholder once
             byte[] ident = Encoding.UTF8.GetBytes(identity ?? "");
